@@ -12,20 +12,23 @@ public sealed class CupsPrinter : IPrinter
     private readonly Func<string, string[], CancellationToken, Task<string>> run;
     private readonly bool macOS;
     private readonly Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger;
+    private readonly string[]? escPosPrinters;
 
-    public CupsPrinter(Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger)
-        : this(CupsProcess.RunAsync, OperatingSystem.IsMacOS(), logger)
+    public CupsPrinter(Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger, Microsoft.Extensions.Options.IOptions<AgentOptions> options)
+        : this(CupsProcess.RunAsync, OperatingSystem.IsMacOS(), logger, options.Value.EscPosPrinters)
     {
     }
 
     internal CupsPrinter(
         Func<string, string[], CancellationToken, Task<string>> run,
         bool macOS,
-        Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger)
+        Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger,
+        string[]? escPosPrinters = null)
     {
         this.run = run;
         this.macOS = macOS;
         this.logger = logger;
+        this.escPosPrinters = escPosPrinters;
     }
 
     public IEnumerable<string> InstalledPrinters()
@@ -61,7 +64,7 @@ public sealed class CupsPrinter : IPrinter
     {
         // ESC/POS receipts are rasterised from a PDF and allow only one to ten copies; both checks
         // run before the printer lookup.
-        var escpos = ReceiptRaster.IsEnabled(job.PrinterName, null, job.PrintMode);
+        var escpos = ReceiptRaster.IsEnabled(job.PrinterName, escPosPrinters, job.PrintMode);
         if (escpos && job.ContentType != "application/pdf")
         {
             throw new InvalidOperationException("ESC/POS mode requires PDF receipts.");
