@@ -9,22 +9,24 @@ namespace Ralvirix.Print.Agent.Tests;
 /// </summary>
 public sealed class AgentTests
 {
+    private static string? StoredToken() => File.Exists(DeviceCredentialStore.TokenPath) ? File.ReadAllText(DeviceCredentialStore.TokenPath) : null;
+
     [Fact]
     public async Task ConsolePairingRefusesABadCodeAndPlainHttpAndStoresNothing()
     {
-        var before = File.Exists(DeviceCredentialStore.TokenPath) ? File.ReadAllText(DeviceCredentialStore.TokenPath) : null;
+        var before = StoredToken();
 
         Assert.Equal(2, await ConsolePairing.RunAsync(["--pair", "--code", "ABCDE-1234", "--service-url", "https://print.test"]));
         Assert.Equal(2, await ConsolePairing.RunAsync(["--pair", "--code", "abcde-12345", "--service-url", "http://print.test"]));
 
-        Assert.Equal(before, File.Exists(DeviceCredentialStore.TokenPath) ? File.ReadAllText(DeviceCredentialStore.TokenPath) : null);
+        Assert.Equal(before, StoredToken());
     }
 
     [Fact]
     public async Task AgentPairsReportsPrintersAndPrintsAClaimedJob()
     {
         // The test pairs afresh, then puts back whatever token this machine had.
-        var saved = File.Exists(DeviceCredentialStore.TokenPath) ? File.ReadAllText(DeviceCredentialStore.TokenPath) : null;
+        var saved = StoredToken();
         File.Delete(DeviceCredentialStore.TokenPath);
         try
         {
