@@ -75,9 +75,9 @@ internal sealed class FakeCups
 
 internal static class Agent
 {
-    public static PrintJob Job(string printer = "Front", string contentType = "text/plain", string? mode = null, int copies = 1, string? id = null)
+    public static PrintJob Job(string printer = "Front", string contentType = "text/plain", string? mode = null, int copies = 1)
     {
-        id ??= Guid.NewGuid().ToString("N");
+        var id = Guid.NewGuid().ToString("N");
         return new(id, "Title", printer, contentType, copies, "lease-" + id, "https://print.test/content/" + id, mode);
     }
 
