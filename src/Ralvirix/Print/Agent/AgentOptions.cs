@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Ralvirix.Print.Agent;
 
@@ -146,7 +149,7 @@ internal static class CupsProcess
 
     private static async Task<string> ReadBoundedAsync(StreamReader reader, CancellationToken token)
     {
-        var result = new System.Text.StringBuilder();
+        var result = new StringBuilder();
         char[] buffer = new char[4096];
         int count;
         while ((count = await reader.ReadAsync(buffer.AsMemory(), token)) > 0)
@@ -185,14 +188,14 @@ internal sealed class CupsReceiptRenderer
         {
             // pdfinfo is asked about pages 1 to 100, matching the page limit enforced below.
             string info = await run("pdfinfo", ["-f", "1", "-l", "100", "-box", pdfPath], token);
-            var pageCount = System.Text.RegularExpressions.Regex.Match(info, @"(?m)^Pages:\s+(\d+)\s*$");
+            var pageCount = Regex.Match(info, @"(?m)^Pages:\s+(\d+)\s*$");
             if (!pageCount.Success || !int.TryParse(pageCount.Groups[1].Value, out int pages) || pages is < 1 or > 100)
             {
                 throw new InvalidOperationException("Receipt PDF must have 1 to 100 pages.");
             }
-            var sizes = System.Text.RegularExpressions.Regex.Matches(
+            var sizes = Regex.Matches(
                 info, @"(?m)^Page\s+(\d+)\s+size:\s+([0-9.]+)\s+x\s+([0-9.]+)\s+pts");
-            var rotations = System.Text.RegularExpressions.Regex.Matches(
+            var rotations = Regex.Matches(
                 info, @"(?m)^Page\s+(\d+)\s+rot:\s+(-?\d+)");
             if (sizes.Count != pages || rotations.Count != pages)
             {
@@ -203,11 +206,11 @@ internal sealed class CupsReceiptRenderer
             for (int i = 0; i < pages; i++)
             {
                 double pageWidth = double.Parse(sizes[i].Groups[2].Value,
-                    System.Globalization.CultureInfo.InvariantCulture);
+                    CultureInfo.InvariantCulture);
                 double pageHeight = double.Parse(sizes[i].Groups[3].Value,
-                    System.Globalization.CultureInfo.InvariantCulture);
+                    CultureInfo.InvariantCulture);
                 int rotation = int.Parse(rotations[i].Groups[2].Value,
-                    System.Globalization.CultureInfo.InvariantCulture);
+                    CultureInfo.InvariantCulture);
                 if (rotation % 90 != 0) throw new InvalidOperationException("Invalid PDF rotation.");
                 // A 90 or 270 degree rotation swaps width and height, so sizing uses the page as
                 // it will be printed.
@@ -228,10 +231,10 @@ internal sealed class CupsReceiptRenderer
             for (int i = 0; i < pages; i++)
             {
                 await run("pdftoppm", ["-f", (i + 1).ToString(
-                        System.Globalization.CultureInfo.InvariantCulture),
-                    "-l", (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        CultureInfo.InvariantCulture),
+                    "-l", (i + 1).ToString(CultureInfo.InvariantCulture),
                     "-singlefile", "-gray", "-scale-dimension-before-rotation",
-                    "-scale-to-x", widths[i].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    "-scale-to-x", widths[i].ToString(CultureInfo.InvariantCulture),
                     "-scale-to-y", "-1", pdfPath, Path.Combine(directory, $"page-{i + 1:D4}")], token);
             }
         }
@@ -242,7 +245,7 @@ internal sealed class CupsReceiptRenderer
             .ToArray();
         if (files.Length is < 1 or > 100)
             throw new InvalidOperationException("Receipt renderer returned no valid pages.");
-        using var result = new System.IO.MemoryStream();
+        using var result = new MemoryStream();
         foreach (var file in files)
         {
             token.ThrowIfCancellationRequested();
@@ -306,7 +309,7 @@ internal sealed class CupsReceiptRenderer
             int start = offset;
             while (offset < data.Length && Array.IndexOf(new byte[] { 9, 10, 13, 32 }, data[offset]) < 0)
                 offset++;
-            return System.Text.Encoding.ASCII.GetString(data, start, offset - start);
+            return Encoding.ASCII.GetString(data, start, offset - start);
         }
         if (token() != "P5" || !int.TryParse(token(), out int width)
             || !int.TryParse(token(), out int height) || token() != "255")

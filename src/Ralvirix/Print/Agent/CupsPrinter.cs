@@ -1,5 +1,7 @@
 using System.Globalization;
+using System.Text;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace Ralvirix.Print.Agent;
 
@@ -11,10 +13,10 @@ public sealed class CupsPrinter : IPrinter
 {
     private readonly Func<string, string[], CancellationToken, Task<string>> run;
     private readonly bool macOS;
-    private readonly Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger;
+    private readonly ILogger<CupsPrinter> logger;
     private readonly string[]? escPosPrinters;
 
-    public CupsPrinter(Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger, Microsoft.Extensions.Options.IOptions<AgentOptions> options)
+    public CupsPrinter(ILogger<CupsPrinter> logger, IOptions<AgentOptions> options)
         : this(CupsProcess.RunAsync, OperatingSystem.IsMacOS(), logger, options.Value.EscPosPrinters)
     {
     }
@@ -22,7 +24,7 @@ public sealed class CupsPrinter : IPrinter
     internal CupsPrinter(
         Func<string, string[], CancellationToken, Task<string>> run,
         bool macOS,
-        Microsoft.Extensions.Logging.ILogger<CupsPrinter> logger,
+        ILogger<CupsPrinter> logger,
         string[]? escPosPrinters = null)
     {
         this.run = run;
@@ -103,9 +105,9 @@ public sealed class CupsPrinter : IPrinter
                 // printer ahead of the content.
                 var text = job.ContentType == "application/vnd.ralvirix.receipt+json"
                     ? ReceiptJsonRenderer.Render(content)
-                    : System.Text.Encoding.UTF8.GetString(content);
+                    : Encoding.UTF8.GetString(content);
 
-                await File.WriteAllTextAsync(temp, text, new System.Text.UTF8Encoding(false), cancellationToken);
+                await File.WriteAllTextAsync(temp, text, new UTF8Encoding(false), cancellationToken);
             }
             if (escpos)
             {

@@ -1,13 +1,14 @@
+using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 
 namespace Ralvirix.Print.Agent;
 
 public sealed record PairResponse(
-    [property: System.Text.Json.Serialization.JsonPropertyName("device_token")]
+    [property: JsonPropertyName("device_token")]
     string DeviceToken);
 
 public sealed record ClaimedJobs(
-    [property: System.Text.Json.Serialization.JsonPropertyName("jobs")]
+    [property: JsonPropertyName("jobs")]
     List<PrintJob> Jobs);
 
 /// <summary>
@@ -63,19 +64,19 @@ public sealed class JobJournal
 }
 
 public sealed record PrintJob(
-    [property: System.Text.Json.Serialization.JsonPropertyName("id")]
+    [property: JsonPropertyName("id")]
     string Id,
-    [property: System.Text.Json.Serialization.JsonPropertyName("title")]
+    [property: JsonPropertyName("title")]
     string Title,
-    [property: System.Text.Json.Serialization.JsonPropertyName("printer_name")]
+    [property: JsonPropertyName("printer_name")]
     string PrinterName,
-    [property: System.Text.Json.Serialization.JsonPropertyName("content_type")]
+    [property: JsonPropertyName("content_type")]
     string ContentType,
-    [property: System.Text.Json.Serialization.JsonPropertyName("copies")]
+    [property: JsonPropertyName("copies")]
     int Copies,
-    [property: System.Text.Json.Serialization.JsonPropertyName("lease_token")]
+    [property: JsonPropertyName("lease_token")]
     string LeaseToken,
-    [property: System.Text.Json.Serialization.JsonPropertyName("content_url")]
+    [property: JsonPropertyName("content_url")]
     string ContentUrl,
-    [property: System.Text.Json.Serialization.JsonPropertyName("print_mode")]
+    [property: JsonPropertyName("print_mode")]
     string? PrintMode = null);
