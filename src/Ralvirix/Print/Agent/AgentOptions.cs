@@ -255,7 +255,7 @@ internal sealed class CupsReceiptRenderer
                 throw new InvalidOperationException("Receipt image exceeds size limit.");
             byte[] rendered = await File.ReadAllBytesAsync(file, token);
             var image = ReadPgm(rendered);
-            foreach (byte[] chunk in ReceiptRaster.Encode(image.Item1, image.Item2, image.Item3))
+            foreach (byte[] chunk in ReceiptRaster.Encode(image.Pixels, image.Width, image.Height))
             {
                 if (result.Length + chunk.Length > 10_000_000)
                     throw new InvalidOperationException("ESC/POS receipt exceeds size limit.");
@@ -289,7 +289,7 @@ internal sealed class CupsReceiptRenderer
     /// Accepts only binary 8-bit PGM (P5, maxval 255) at 384 or 576 wide, and returns the pixel
     /// bytes, width and height.
     /// </summary>
-    internal static (byte[], int, int) ReadPgm(byte[] data)
+    internal static (byte[] Pixels, int Width, int Height) ReadPgm(byte[] data)
     {
         int offset = 0;
         string token()
