@@ -51,7 +51,7 @@ public static class ConsolePairing
                 new
                 {
                     pairing_code = code,
-                    version = "1.2.3"
+                    version = AgentVersion.Current
                 });
             if (!response.IsSuccessStatusCode)
             {
