@@ -275,11 +275,11 @@ internal sealed class CupsReceiptRenderer
     internal static int ReceiptWidth(double width, double height)
     {
         if (!double.IsFinite(width) || !double.IsFinite(height)
-            || width <= 0 || height <= 0 || width > 283.46456692913387)
+            || width <= 0 || height <= 0 || width > 100 / 25.4 * 72)
         {
             throw new InvalidOperationException("ESC/POS requires a receipt PDF up to 100 mm wide.");
         }
-        int outputWidth = width <= 170.07874015748033 ? 384 : 576;
+        int outputWidth = width <= 60 / 25.4 * 72 ? 384 : 576;
         if (Math.Ceiling(height * outputWidth / width) > 30_000)
             throw new InvalidOperationException("Receipt page exceeds height limit.");
         return outputWidth;
