@@ -27,6 +27,7 @@ public sealed class AgentTests
     {
         // The test pairs afresh, then puts back whatever token this machine had.
         var saved = StoredToken();
+        Directory.CreateDirectory(DeviceCredentialStore.StateDirectory);
         File.Delete(DeviceCredentialStore.TokenPath);
         try
         {
